@@ -76,6 +76,7 @@ public sealed class ApiClient
         using var http = H();
         var resp = await http.PostAsync("api/notes",
             new StringContent(BodyJson(n, includePinned: true).ToJsonString(), Encoding.UTF8, "application/json"));
+        resp.EnsureSuccessStatusCode();
         return Parse(JsonDocument.Parse(await resp.Content.ReadAsStringAsync()).RootElement);
     }
 
@@ -122,7 +123,7 @@ public sealed class ApiClient
     public async Task DeleteAsync(string id)
     {
         using var http = H();
-        await http.DeleteAsync("api/notes/" + id);
+        (await http.DeleteAsync("api/notes/" + id)).EnsureSuccessStatusCode();
     }
 
     private static Note Parse(JsonElement e)

@@ -122,19 +122,28 @@ public partial class NoteEditorWindow : Window
         }
         else { _note.body = BodyBox.Text; _note.checklist = null; }
 
-        // Setting DialogResult closes the window. On an exception the window stays open with the
-        // edits still in place.
-        try { await _api.UpdateAsync(_note); DialogResult = true; }
+        // Setting DialogResult closes the window. When the server rejects the note or an exception
+        // is thrown, the window stays open with the edits still in place.
+        try
+        {
+            if (await _api.UpdateAsync(_note) != null) DialogResult = true;
+            else MessageBox.Show("Couldn't save: the server rejected the note.");
+        }
         catch (Exception ex) { MessageBox.Show("Couldn't save: " + ex.Message); }
     }
 
     private async void OnArchive(object sender, RoutedEventArgs e)
     {
         // Only the archived flag changes here. Text typed into the boxes is not copied into _note
-        // before sending.
+        // before sending. When the update fails, the flag goes back to match the server.
         _note.archived = !_note.archived;
-        try { await _api.UpdateAsync(_note); DialogResult = true; }
+        try
+        {
+            if (await _api.UpdateAsync(_note) != null) { DialogResult = true; return; }
+            MessageBox.Show("Couldn't update: the server rejected the change.");
+        }
         catch (Exception ex) { MessageBox.Show("Couldn't update: " + ex.Message); }
+        _note.archived = !_note.archived;
     }
 
     private async void OnDelete(object sender, RoutedEventArgs e)

@@ -43,7 +43,7 @@ public sealed class ApiClientTests : IDisposable
         Assert.Equal(new ApiClient.UpdateManifest("2.1.0", "Fixes"), await _api.CheckUpdateAsync());
 
     [Fact]
-    public async Task CreateReturnsTheServersCopyWithAnId()
+    public async Task CreateReturnsTheServersCopyWithAnIdOrThrowsOnAnErrorStatus()
     {
         var n = await _api.CreateAsync(new ApiClient.Note
         {
@@ -54,6 +54,8 @@ public sealed class ApiClientTests : IDisposable
         Assert.NotEqual("", n.modified);
         Assert.Equal(("Shop", "#FEF9C3", true, "home"), (n.title, n.color, n.pinned, Assert.Single(n.labels)));
         Assert.Equal(new ApiClient.ChecklistItem("milk", true), Assert.Single(n.checklist!));
+        Environment.SetEnvironmentVariable("BRIVETIX_API", _server.ClientOptions.BaseAddress + "missing/");
+        await Assert.ThrowsAsync<HttpRequestException>(() => _api.CreateAsync(new ApiClient.Note()));
     }
 
     [Fact]
@@ -78,11 +80,12 @@ public sealed class ApiClientTests : IDisposable
     }
 
     [Fact]
-    public async Task DeleteRemovesTheNote()
+    public async Task DeleteRemovesTheNoteAndThrowsWhenTheServerRefuses()
     {
         var n = await _api.CreateAsync(new ApiClient.Note { title = "gone" });
         await _api.DeleteAsync(n.id);
         Assert.Empty(await _api.ListAsync(false));
+        await Assert.ThrowsAsync<HttpRequestException>(() => _api.DeleteAsync(n.id));
     }
 
     [Fact]
