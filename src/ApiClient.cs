@@ -19,7 +19,7 @@ public sealed class ApiClient
     /// <summary>
     /// Every call takes its own client and disposes it through using when the call ends.
     /// </summary>
-    private HttpClient H() => App.Http();
+    private HttpClient NewClient() => App.Http();
 
     public sealed record MeInfo(string? name, string? email, string? plan);
 
@@ -29,7 +29,7 @@ public sealed class ApiClient
         // throwing.
         try
         {
-            using var http = H();
+            using var http = NewClient();
             var json = await http.GetStringAsync("api/me");
             var root = JsonDocument.Parse(json).RootElement;
             // When "user" is absent, default gives ValueKind Undefined, so name and email come out
@@ -62,7 +62,7 @@ public sealed class ApiClient
 
     public async Task<List<Note>> ListAsync(bool archived)
     {
-        using var http = H();
+        using var http = NewClient();
         var json = await http.GetStringAsync("api/notes?archived=" + (archived ? "true" : "false"));
         // GetProperty throws when "notes" is missing, and that exception reaches the caller.
         var arr = JsonDocument.Parse(json).RootElement.GetProperty("notes");
@@ -73,7 +73,7 @@ public sealed class ApiClient
 
     public async Task<Note> CreateAsync(Note n)
     {
-        using var http = H();
+        using var http = NewClient();
         var resp = await http.PostAsync("api/notes",
             new StringContent(BodyJson(n, includePinned: true).ToJsonString(), Encoding.UTF8, "application/json"));
         resp.EnsureSuccessStatusCode();
@@ -83,7 +83,7 @@ public sealed class ApiClient
     /// <summary>PUT the note; returns null when the server rejects the update.</summary>
     public async Task<Note?> UpdateAsync(Note n)
     {
-        using var http = H();
+        using var http = NewClient();
         var resp = await http.PutAsync("api/notes/" + n.id,
             new StringContent(BodyJson(n, includePinned: true).ToJsonString(), Encoding.UTF8, "application/json"));
         // A non-success status returns null without reading the body. On success the server's
@@ -122,7 +122,7 @@ public sealed class ApiClient
 
     public async Task DeleteAsync(string id)
     {
-        using var http = H();
+        using var http = NewClient();
         (await http.DeleteAsync("api/notes/" + id)).EnsureSuccessStatusCode();
     }
 
@@ -174,7 +174,7 @@ public sealed class ApiClient
     {
         try
         {
-            using var http = H();
+            using var http = NewClient();
             var json = await http.GetStringAsync("api/updates?client=wpf&app=notes");
             var root = JsonDocument.Parse(json).RootElement;
             // version is required, so a missing one throws and the catch returns null. notes falls
