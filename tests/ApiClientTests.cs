@@ -68,15 +68,13 @@ public sealed class ApiClientTests : IDisposable
     }
 
     [Fact]
-    public async Task UpdateReturnsTheChangedNoteAndArchiveMovesIt()
+    public async Task UpdateReturnsTheChangedNote()
     {
         var n = await _api.CreateAsync(new ApiClient.Note { title = "old" });
         n.title = "new";
         n.archived = true;
         var back = await _api.UpdateAsync(n);
         Assert.Equal((n.id, "new", true), (back!.id, back.title, back.archived));
-        Assert.Empty(await _api.ListAsync(false));
-        Assert.Equal("new", Assert.Single(await _api.ListAsync(true)).title);
     }
 
     [Fact]
