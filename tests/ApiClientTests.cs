@@ -18,7 +18,7 @@ public sealed class ApiClientTests : IDisposable
 
     private sealed class Server(string? version) : WebApplicationFactory<Program>
     {
-        protected override void ConfigureWebHost(IWebHostBuilder b) => b
+        protected override void ConfigureWebHost(IWebHostBuilder b) => b.UseUrls("http://127.0.0.1:0")
             .UseSetting("Me:Name", "Ann").UseSetting("Me:Email", "ann@example.org").UseSetting("Me:Plan", "Free")
             .UseSetting("Updates:Version", version).UseSetting("Updates:Notes", "Fixes");
     }
@@ -26,7 +26,7 @@ public sealed class ApiClientTests : IDisposable
     private static Server Start(string? version)
     {
         var f = new Server(version);
-        f.UseKestrel(0);
+        f.UseKestrel();
         f.StartServer();
         Environment.SetEnvironmentVariable("BRIVETIX_API", f.ClientOptions.BaseAddress.ToString());
         return f;
